@@ -107,7 +107,7 @@ namespace BetterTrader
             this.UpdateTint
                 (
                 (
-                (itemElement.type == ItemElementTypes.Trader && (bool)BetterTrader.GeneralConfigurations["traderhascoins"].BoxedValue && StoreGui_Patches.GetPlayerCoinsReversePatch(StoreGui.instance) < itemElement.price) ||
+                (itemElement.type == ItemElementTypes.Trader && (bool)BetterTrader.GeneralConfigurations["TraderHasCoins"].BoxedValue && StoreGui_Patches.GetPlayerCoinsReversePatch(StoreGui.instance) < itemElement.price) ||
                 (itemElement.type == ItemElementTypes.Player && Trader_Patches.traderCoins < itemElement.price)
                 )
                 );

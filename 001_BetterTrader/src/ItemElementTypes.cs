@@ -1,0 +1,8 @@
+namespace BetterTrader
+{
+    public enum ItemElementTypes
+    {
+        Trader,
+        Player
+    }
+}
