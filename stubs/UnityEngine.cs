@@ -84,18 +84,8 @@ namespace UnityEngine
             if (turnedOff) foreach (Component component in this.components.ToList()) Call(component, "OnDisable");
         }
 
-        private static void Call(Component component, string message)
-        {
-            for (Type type = component.GetType(); type != null; type = type.BaseType)
-            {
-                MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (method != null)
-                {
-                    method.Invoke(component, null);
-                    return;
-                }
-            }
-        }
+        private static void Call(Component component, string message) =>
+            component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
 
         // Makes a component as its prefab would be loaded: each [SerializeField] field of a
         // GameObject or component type gets a new child object, named after the field.
