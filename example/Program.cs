@@ -18,7 +18,7 @@ namespace Example
   morning                                     the day turns
   coins N                                     you now hold N coins
   row trader|player NAME PRICE [STACK] [equipped]   a new trade-list row, clicked
-  amount TEXT                                 type TEXT into the selected row's amount field
+  amount [TEXT]                               type TEXT into the selected row's amount field, or clear it
   close                                       the trade list closes
   mount TARGET                                hold LeftShift and interact (Lox, Wolf, Boar or Friend)
   interact TARGET                             interact without the key
@@ -93,7 +93,7 @@ namespace Example
                         Console.WriteLine("no row is selected");
                         break;
                     }
-                    ItemElementUI.CurrentItemElement.UpdateTradeAmount(args[1]);
+                    ItemElementUI.CurrentItemElement.UpdateTradeAmount(args.Length > 1 ? args[1] : "");
                     PrintAmount(ItemElementUI.CurrentItemElement);
                     break;
                 case "close":

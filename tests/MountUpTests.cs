@@ -228,7 +228,7 @@ namespace Tests
             Character wolf = Creature("Wolf");
             this.Interact(wolf);
             this.you.OnDeath();
-            Assert.Equal((false, null, ZDOID.None), (Mount.isMounted, Mount.mount, Entry(wolf, "rider")));
+            Assert.Equal((false, null, ZDOID.None, true), (Mount.isMounted, Mount.mount, Entry(wolf, "rider"), wolf.GetBaseAI().enabled));
 
             this.GetUp();
             Character lox = Creature("Lox");

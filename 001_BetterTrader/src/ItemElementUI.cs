@@ -148,7 +148,7 @@ namespace BetterTrader
             this.tradeAmountSlider.SetValueWithoutNotify(tradeAmount);
             UpdateTradePrice();
         }
-        public void UpdateTradeAmount(string tradeAmount) => UpdateTradeAmount(float.Parse(tradeAmount));
+        public void UpdateTradeAmount(string tradeAmount) => UpdateTradeAmount(float.TryParse(tradeAmount, out float amount) ? amount : 1);
 
         /// <summary>
         /// Uses the selected element's price, not this row's; e.g. amount 3 at price 15 shows

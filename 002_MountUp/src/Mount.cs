@@ -468,6 +468,7 @@ namespace MountUp
                         if (mount != null)
                         {
                             mount.GetBaseAI().enabled = true;
+                            ZDOMan.instance.GetZDO(mount.GetZDOID()).Set("rider", ZDOID.None);
                             ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", new object[1] { mount.GetZDOID() });
                         }
                         isMounted = false;
@@ -519,6 +520,8 @@ namespace MountUp
                 {
                     isMounted = false;
                     ZDOMan.instance.GetZDO(mount.GetZDOID()).Set("rider", ZDOID.None);
+                    mount.GetBaseAI().enabled = true;
+                    ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", new object[1] { mount.GetZDOID() });
                     mount = null;
                 }
 
