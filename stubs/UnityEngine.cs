@@ -243,15 +243,10 @@ namespace UnityEngine
         public void ResetTrigger(string name) => this.triggers.Remove(name);
     }
 
-    public class Rigidbody : Component
-    {
-    }
-
     public class CapsuleCollider : Component
     {
         public float height = 2f;
         public Vector3 center;
-        public Rigidbody attachedRigidbody => this.GetComponent<Rigidbody>();
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -70,11 +70,11 @@ namespace MountUp
         {
             public static void RPC_MountControl(long sender, ZDOID characterID, Vector3 movedir, bool run)
             {
-                GameObject animal = (GameObject)ZNetScene.instance.FindInstance(characterID);
+                GameObject animal = ZNetScene.instance.FindInstance(characterID);
                 if (animal != null)
                 {
                     Character character = animal.GetComponent<Character>();
-                    if ((bool)character)
+                    if (character)
                     {
                         if (movedir != Vector3.zero)
                         {
@@ -90,11 +90,11 @@ namespace MountUp
 
             public static void RPC_Mount(long sender, ZDOID characterID)
             {
-                GameObject animal = (GameObject)ZNetScene.instance.FindInstance(characterID);
+                GameObject animal = ZNetScene.instance.FindInstance(characterID);
                 if (animal != null)
                 {
                     Character character = animal.GetComponent<Character>();
-                    if ((bool)character)
+                    if (character)
                     {
                         character.GetBaseAI().enabled = false;
                     }
@@ -102,11 +102,11 @@ namespace MountUp
             }
             public static void RPC_Unmount(long sender, ZDOID characterID)
             {
-                GameObject animal = (GameObject)ZNetScene.instance.FindInstance(characterID);
+                GameObject animal = ZNetScene.instance.FindInstance(characterID);
                 if (animal != null)
                 {
                     Character character = animal.GetComponent<Character>();
-                    if ((bool)character)
+                    if (character)
                     {
                         character.GetBaseAI().enabled = true;
                     }
@@ -162,11 +162,11 @@ namespace MountUp
                 LookTowards(character, dir);
                 if (character.GetBaseAI().m_smoothMovement)
                 {
-                    float num = Vector3.Angle(dir, character.GetVisual().transform.forward);
-                    float num2 = 1f - Mathf.Clamp01(num / character.GetBaseAI().m_moveMinAngle);
-                    Vector3 vector = character.GetVisual().transform.forward * num2;
-                    vector.y = dir.y;
-                    character.SetMoveDir(vector);
+                    float angle = Vector3.Angle(dir, character.GetVisual().transform.forward);
+                    float speedFactor = 1f - Mathf.Clamp01(angle / character.GetBaseAI().m_moveMinAngle);
+                    Vector3 moveDir = character.GetVisual().transform.forward * speedFactor;
+                    moveDir.y = dir.y;
+                    character.SetMoveDir(moveDir);
                     character.SetRun(run);
                     if (character.GetBaseAI().m_jumpInterval > 0f && m_jumpTimer >= character.GetBaseAI().m_jumpInterval)
                     {
@@ -257,7 +257,7 @@ namespace MountUp
                                 logger.LogInfo(user.GetHoverName() + " wants to mount " + ___m_character.GetHoverName());
                                 GameObject mount = ___m_character.GetVisual();
                                 Transform attachPoint;
-                                Vector3 detachOffset = new Vector3(0f, 0f, 0f);
+                                Vector3 detachOffset = Vector3.zero;
                                 string attachAnimation = "attach_chair";
 
                                 Transform mountPoint = mount.transform.GetChild(mount.transform.childCount - 1);
@@ -273,7 +273,7 @@ namespace MountUp
 
                                     Mount.mount = ___m_character;
                                     ZDOMan.instance.GetZDO(___m_character.GetZDOID()).Set("rider", user.GetZDOID());
-                                    ZRoutedRpc.instance.InvokeRoutedRPC(___m_character.GetOwner(), "Mount", new object[1] { Mount.mount.GetZDOID() });
+                                    ZRoutedRpc.instance.InvokeRoutedRPC(___m_character.GetOwner(), "Mount", Mount.mount.GetZDOID());
                                     Mount.mount.GetBaseAI().enabled = false;
 
                                     // Gives up control of the player's input to allow mount control
@@ -396,16 +396,12 @@ namespace MountUp
                         UnityEngine.Object.Destroy(mountPoint.gameObject);
                     }
                     // Build New Mount
-                    GameObject mountPointGO = new GameObject("MountPoint")
-                    {
-                        transform = { parent = visual.transform }
-                    };
-                    Quaternion rotation = default(Quaternion);
-                    rotation = visual.transform.rotation;
-                    mountPointGO.transform.rotation = rotation;
+                    GameObject mountPointGO = new GameObject("MountPoint");
+                    mountPointGO.transform.parent = visual.transform;
+                    mountPointGO.transform.rotation = visual.transform.rotation;
                     mountPointGO.transform.localPosition = new Vector3(0, 0.6997871f, -.2250879f);
                     Transform attachPoint = mountPointGO.transform;
-                    Vector3 detachOffset = new Vector3(0, 0, 0);
+                    Vector3 detachOffset = Vector3.zero;
                     string attachAnimation = "attach_chair";
                     __instance.AttachStart(attachPoint, false, false, attachAnimation, detachOffset);
                 }
@@ -433,9 +429,9 @@ namespace MountUp
                             modifier = BoarStaminaModifier.Value;
                             break;
                     }
-                    float m_runStaminaDrain = 5f * modifier;
-                    __instance.m_seman.ModifyRunStaminaDrain(m_runStaminaDrain, ref m_runStaminaDrain);
-                    __instance.UseStamina(dt * m_runStaminaDrain);
+                    float runStaminaDrain = 5f * modifier;
+                    __instance.m_seman.ModifyRunStaminaDrain(runStaminaDrain, ref runStaminaDrain);
+                    __instance.UseStamina(dt * runStaminaDrain);
                 }
                 
             }
@@ -469,15 +465,15 @@ namespace MountUp
                         {
                             mount.GetBaseAI().enabled = true;
                             ZDOMan.instance.GetZDO(mount.GetZDOID()).Set("rider", ZDOID.None);
-                            ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", new object[1] { mount.GetZDOID() });
+                            ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", mount.GetZDOID());
                         }
                         isMounted = false;
                         mount = null;
                         return;
                     }
-                    Vector3 vector = ___m_lookDir;
-                    vector.y = 0;
-                    vector.Normalize();
+                    Vector3 lookDir = ___m_lookDir;
+                    lookDir.y = 0;
+                    lookDir.Normalize();
                     if (movedir != Vector3.zero)
                     {
                         if (runningMountsUseStamina.Value)
@@ -491,14 +487,14 @@ namespace MountUp
                         }
                         
                         
-                        movedir = movedir.z * vector + movedir.x * (Vector3.Cross(Vector3.up, vector));
+                        movedir = movedir.z * lookDir + movedir.x * (Vector3.Cross(Vector3.up, lookDir));
                     }
 
                     // Sends new movedir information to the animal once evey 0.2 seconds
                     if ((Time.time - m_sendMountControlTime) > 0.2f)
                     {
                         m_sendMountControlTime = Time.time;
-                        ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "MountControl", new object[3] { mount.GetZDOID(), (Vector3)movedir, run });
+                        ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "MountControl", mount.GetZDOID(), movedir, run);
                     }
                     
 
@@ -521,7 +517,7 @@ namespace MountUp
                     isMounted = false;
                     ZDOMan.instance.GetZDO(mount.GetZDOID()).Set("rider", ZDOID.None);
                     mount.GetBaseAI().enabled = true;
-                    ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", new object[1] { mount.GetZDOID() });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Unmount", mount.GetZDOID());
                     mount = null;
                 }
 
@@ -546,7 +542,6 @@ namespace MountUp
                 if (isMounted)
                 {
                     CapsuleCollider capsuleCollider = __instance.m_collider;
-                    Rigidbody attachedRigidbody = __instance.m_collider.attachedRigidbody;
                     capsuleCollider.height = smushHeight;
                     capsuleCollider.center = smushCenter;
                 }
@@ -562,7 +557,6 @@ namespace MountUp
             static void Prefix(Player __instance)
             {
                 CapsuleCollider capsuleCollider = __instance.m_collider;
-                Rigidbody attachedRigidbody = __instance.m_collider.attachedRigidbody;
                 capsuleCollider.height = origHeight;
                 capsuleCollider.center = origCenter;
             }
