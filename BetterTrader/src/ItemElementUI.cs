@@ -79,9 +79,9 @@ namespace BetterTrader
         public void Initialize(ItemElement itemElement)
         {
             // set the ui component values
-            this.itemNameText.text = StringUtils.GetWithEllipsis((itemElement.type == ItemElementTypes.Player?$"[{itemElement.itemData.m_stack}]":string.Empty)+itemElement.name, this.maxNameLength);
             // Player rows prefix the stack size, e.g. "[20]Wood", before truncation to
             // maxNameLength.
+            this.itemNameText.text = StringUtils.GetWithEllipsis((itemElement.type == ItemElementTypes.Player?$"[{itemElement.itemData.m_stack}]":string.Empty)+itemElement.name, this.maxNameLength);
             this.itemImage.sprite = itemElement.icon;
             // The price is cut to 7 characters before the coin suffix is added.
             this.itemPriceText.text = StringUtils.GetWithEllipsis(itemElement.price.ToString(), 7)+"c";
@@ -104,13 +104,10 @@ namespace BetterTrader
             this.statusInfoArea.SetActive(itemElement.itemData.m_equiped);
 
             // update the tint for the image and text
-            this.UpdateTint
-                (
-                (
+            this.UpdateTint(
                 (itemElement.type == ItemElementTypes.Trader && (bool)BetterTrader.GeneralConfigurations["TraderHasCoins"].BoxedValue && StoreGui_Patches.GetPlayerCoinsReversePatch(StoreGui.instance) < itemElement.price) ||
                 (itemElement.type == ItemElementTypes.Player && Trader_Patches.traderCoins < itemElement.price)
-                )
-                );
+            );
 
             // update the trade amount section
             this.UpdateTradeAmount(1);
@@ -158,7 +155,7 @@ namespace BetterTrader
 
         public int GetTradeAmount() => Mathf.RoundToInt(this.tradeAmountSlider.value);
 
-        public void SetSelectionIndicatorActive(string active) => this.baseAnimator.SetTrigger(active);
+        public void SetSelectionIndicatorActive(string trigger) => this.baseAnimator.SetTrigger(trigger);
 
         private static void DisablePreviousTraderItemElement()
         {
