@@ -240,8 +240,6 @@ namespace MountUp
                     return true;
                 }
 
-                string name = ___m_character.GetHoverName();
-
                 if (___m_character.IsTamed())
                 {
                     if ((___m_character.name.Equals("Lox(Clone)") && canMountLox.Value) ||
